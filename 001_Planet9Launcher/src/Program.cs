@@ -157,14 +157,12 @@ namespace Planet9Launcher
         }
 
         /// <summary>
-        /// Names are compared in upper case, so any casing of "planet9" matches.
+        /// Names are compared without case, so any casing of "planet9" matches. GetProcessesByName
+        /// also passes over a process that exits while the names are read (Mono reads them late).
         /// </summary>
         public static  void KillAllPlanet9()
         {
-            IEnumerable<Process> processes =
-                from pr in Process.GetProcesses()
-                          where ( pr.ProcessName.ToUpper().Equals("PLANET9") )
-                          select pr;
+            IEnumerable<Process> processes = Process.GetProcessesByName("PLANET9");
 
             foreach (Process p in processes)
             {
@@ -174,10 +172,7 @@ namespace Planet9Launcher
 
         public static void KillAllPlanet9Helper()
         {
-            IEnumerable<Process> processes =
-                from pr in Process.GetProcesses()
-                where ( pr.ProcessName.ToUpper().Equals("PLANET9HELPER"))
-                select pr;
+            IEnumerable<Process> processes = Process.GetProcessesByName("Planet9Helper");
 
             foreach (Process p in processes)
             {
@@ -187,10 +182,7 @@ namespace Planet9Launcher
 
         public static bool IsP9Running()
         {
-            IEnumerable<Process> processes =
-                from pr in Process.GetProcesses()
-                where (pr.ProcessName.ToUpper().Equals("PLANET9"))
-                select pr;           
+            IEnumerable<Process> processes = Process.GetProcessesByName("PLANET9");
             if (processes.Count() != 0)
             {
                 return true;
