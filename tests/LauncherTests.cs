@@ -55,7 +55,7 @@ namespace Planet9.Tests
                 Assert.True(run.WaitFor("PLANET9 started with: -u"), run.Text);
                 Assert.True(running.Process.WaitForExit(1000) && helper.Process.WaitForExit(1000), running.Text + helper.Text);
                 Assert.DoesNotContain("PLANET9 closes", running.Text);
-                // Mono writes its registry to disk as the launcher ends.
+                // The registry is read once the launcher has ended.
                 Assert.True(run.WaitFor("Application End") && run.Process.WaitForExit(5000), run.Text);
                 Assert.Equal(new[] { Path.Combine(c.P9, "current") }, Directory.GetDirectories(c.P9));
                 Assert.True(File.Exists(Path.Combine(c.P9, "current", "PLANET9.exe")));
@@ -81,20 +81,21 @@ namespace Planet9.Tests
         }
 
         [Fact]
-        public void AFoundDownloadIsTheLastVersionNamedFolderInStringOrder()
+        public void AnUnfinishedUpdateIsFinishedWithTheHighestVersionNamedFolder()
         {
             using (var c = new Case())
             {
                 c.Install();
-                File.Delete(Path.Combine(c.P9, "current", "PLANET9.exe"));
+                // An earlier update deleted the installed folder and did not move the download in.
+                Directory.Delete(Path.Combine(c.P9, "current"), true);
                 foreach (var folder in new[] { "10.0", "9.0", "notes" })
                     c.LayDownload(folder);
 
                 var run = c.Start("Planet9Launcher.exe");
                 Assert.True(run.WaitFor("PLANET9 started with: -u"), run.Text);
-                Assert.Contains(Path.Combine(c.P9, "9.0"), run.Text);
+                Assert.Contains(Path.Combine(c.P9, "10.0"), run.Text);
                 Assert.True(run.WaitFor("Application End") && run.Process.WaitForExit(5000), run.Text);
-                Assert.Contains(">9.0<", c.Registry());
+                Assert.Contains(">10.0<", c.Registry());
                 Assert.Equal(new[] { Path.Combine(c.P9, "current") }, Directory.GetDirectories(c.P9));
             }
         }

@@ -67,10 +67,11 @@ namespace Planet9Launcher
                     {
                        // The old installed folder is removed first because Directory.Move needs
                        // the destination not to exist.
-                       Directory.Delete(p9Path, true);
+                       // A folder that an unfinished update already removed is not deleted again.
+                       if (Directory.Exists(p9Path)) Directory.Delete(p9Path, true);
 
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
                         Console.WriteLine("Error happened on deleting Current Folder: {0}", ex.Message);
                         return;
@@ -113,7 +114,7 @@ namespace Planet9Launcher
                             }
                         }
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
                     {
                         Console.WriteLine("Error happened on renaming Download Folder to Current: {0}", ex.Message);
                         return;

@@ -16,15 +16,16 @@ namespace Planet9Launcher
         public  string GetPlanet9RootDirPath()
         {
             string keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{815fb197-dda2-5899-803f-c9b5a3db3523}";
-            RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(keyPath);
-
-            if (planet9Key != null)
+            using (RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(keyPath))
             {
-                string uninsString = planet9Key.GetValue("UninstallString")?.ToString();
-                if (uninsString != null)
+                if (planet9Key != null)
                 {
-                    string p9App = uninsString.Split('/')[0].ToString().Replace("\"", "");
-                    return Directory.GetParent(p9App).FullName;
+                    string uninsString = planet9Key.GetValue("UninstallString")?.ToString();
+                    if (uninsString != null)
+                    {
+                        string p9App = uninsString.Split('/')[0].ToString().Replace("\"", "");
+                        return Directory.GetParent(p9App).FullName;
+                    }
                 }
             }
 
@@ -50,8 +51,8 @@ namespace Planet9Launcher
         }
 
         /// <summary>
-        /// Scans the folders next to the install folder. The names are sorted as strings, not as
-        /// versions, so "10.0" sorts before "9.0" and "9.0" is picked.
+        /// Scans the folders next to the install folder. The names are sorted as versions, so
+        /// "10.0" sorts after "9.0" and "10.0" is picked.
         /// </summary>
         public string GetPlanet9DownloadLocation()
         {
@@ -61,8 +62,9 @@ namespace Planet9Launcher
                 string planet9Path = Directory.GetParent(currentPath).FullName;
                 DirectoryInfo dirInfo = new DirectoryInfo(planet9Path);
                 IEnumerable<DirectoryInfo> dirs =
-                    from d in dirInfo.GetDirectories().OrderBy(d => d.Name)
+                    from d in dirInfo.GetDirectories()
                     where IsVersionFormat(d.Name)
+                    orderby new Version(d.Name)
                     select d;
                 // select the last folder with Version Type Name
                 DirectoryInfo dir = dirs.LastOrDefault();
@@ -104,10 +106,12 @@ namespace Planet9Launcher
             string pv_keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{815fb197-dda2-5899-803f-c9b5a3db3523}";
             // Opens the key writable under HKLM, which needs administrator rights. Otherwise the
             // open throws.
-            RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(pv_keyPath, true);
-            if (planet9Key != null)
+            using (RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(pv_keyPath, true))
             {
-                planet9Key.SetValue("DisplayVersion", strNewVer);
+                if (planet9Key != null)
+                {
+                    planet9Key.SetValue("DisplayVersion", strNewVer);
+                }
             }
         }
 
@@ -117,12 +121,14 @@ namespace Planet9Launcher
             if (totalsize < 0) return;
 
             string pv_keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{815fb197-dda2-5899-803f-c9b5a3db3523}";
-            RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(pv_keyPath, true);
-            if (planet9Key != null)
+            using (RegistryKey planet9Key = Registry.LocalMachine.OpenSubKey(pv_keyPath, true))
             {
-                // EstimatedSize is stored in kilobytes. For example, 5,242,880 bytes is written as
-                // 5120.
-                planet9Key.SetValue("EstimatedSize", totalsize/1024,RegistryValueKind.DWord);
+                if (planet9Key != null)
+                {
+                    // EstimatedSize is stored in kilobytes. For example, 5,242,880 bytes is written as
+                    // 5120.
+                    planet9Key.SetValue("EstimatedSize", totalsize/1024,RegistryValueKind.DWord);
+                }
             }
         }
 

@@ -39,6 +39,7 @@ namespace Planet9Helper
                 IntPtr TokenInformation = Marshal.AllocHGlobal((int)ReturnLength);
                 r = Native.GetTokenInformation(tokenHandle, Native.TOKEN_INFORMATION_CLASS.TokenElevation, TokenInformation, ReturnLength, out ReturnLength);
                 TOKEN_ELEVATION TokenInformationStruct = (TOKEN_ELEVATION)Marshal.PtrToStructure(TokenInformation, typeof(TOKEN_ELEVATION));
+                Marshal.FreeHGlobal(TokenInformation);
 
                 Native.CloseHandle(tokenHandle);
 
@@ -250,9 +251,8 @@ namespace Planet9Helper
                     if(cmd == "launchPlanet9")                    
                         bRet = LaunchPlanet9();
                     
-                    // The reply is always {"result":true}; the outcome of LaunchPlanet9 is not
-                    // sent back.
-                    jsonRet.Add("result", true);
+                    // The reply is {"result":true} only when LaunchPlanet9 started the launcher.
+                    jsonRet.Add("result", bRet);
                     using (var writer2 = new StreamWriter(pipeServer))
                     {
                         string strRet = jsonRet.ToString(Newtonsoft.Json.Formatting.None);
@@ -314,8 +314,8 @@ namespace Planet9Helper
             }
 
             bool aIsNewInstance = false;
-            // The mutex is never released or disposed, so the first instance keeps ownership for
-            // its whole life; a second copy just returns.
+            // The mutex is never released or disposed, and is kept alive past Application.Run, so the
+            // first instance keeps ownership for its whole life; a second copy just returns.
             Mutex mutex = new Mutex(true, "Planet9Helper", out aIsNewInstance);
             if(aIsNewInstance)
             {
@@ -328,6 +328,7 @@ namespace Planet9Helper
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new Form1());
+                GC.KeepAlive(mutex);
             }            
         }
     }
