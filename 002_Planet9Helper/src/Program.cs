@@ -314,8 +314,8 @@ namespace Planet9Helper
             }
 
             bool aIsNewInstance = false;
-            // The mutex is never released or disposed, and is kept alive past Application.Run, so the
-            // first instance keeps ownership for its whole life; a second copy just returns.
+            // The mutex is never released or disposed, and is kept alive past Application.Run, so
+            // the first instance keeps ownership for its whole life; a second copy just returns.
             Mutex mutex = new Mutex(true, "Planet9Helper", out aIsNewInstance);
             if(aIsNewInstance)
             {
