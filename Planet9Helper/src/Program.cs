@@ -236,7 +236,6 @@ namespace Planet9Helper
                     // before the reply is written.
                     using (var reader = new StreamReader(pipeServer, Encoding.UTF8, true, 1024, true))
                     {
-                        var writer = new StreamWriter(pipeServer);
                         // A request is one line of JSON such as {"cmd":"launchPlanet9"}; an
                         // unknown or missing cmd launches nothing.
                         str = reader.ReadLine();
@@ -253,10 +252,10 @@ namespace Planet9Helper
                     
                     // The reply is {"result":true} only when LaunchPlanet9 started the launcher.
                     jsonRet.Add("result", bRet);
-                    using (var writer2 = new StreamWriter(pipeServer))
+                    using (var writer = new StreamWriter(pipeServer))
                     {
                         string strRet = jsonRet.ToString(Newtonsoft.Json.Formatting.None);
-                        writer2.Write(strRet);
+                        writer.Write(strRet);
                     }
                 }
                 catch (Exception e)

@@ -193,7 +193,7 @@ namespace Planet9Launcher
 
         static void CheckArgs(Options option)
         {
-            afterUpdated = option.Updated ? option.Updated : false;
+            afterUpdated = option.Updated;
             Console.WriteLine("Start After Updated: {0}", afterUpdated);
 
         }

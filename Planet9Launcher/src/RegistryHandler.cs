@@ -23,7 +23,7 @@ namespace Planet9Launcher
                     string uninsString = planet9Key.GetValue("UninstallString")?.ToString();
                     if (uninsString != null)
                     {
-                        string p9App = uninsString.Split('/')[0].ToString().Replace("\"", "");
+                        string p9App = uninsString.Split('/')[0].Replace("\"", "");
                         return Directory.GetParent(p9App).FullName;
                     }
                 }
